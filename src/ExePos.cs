@@ -65,9 +65,9 @@ namespace PaymentConsole
             // writing the result file.
             pos.PosSend(amount);
 
-            // This keeps Main from returning while the terminal works on other threads. Only
-            // Environment.Exit in WriteResultAndExit ends a normal run.
-            Console.ReadLine();
+            // The message loop keeps Main from returning while the terminal works on other threads,
+            // and runs the timeout timer. Only Environment.Exit in WriteResultAndExit ends a run.
+            Application.Run();
         }
         /// <summary>
         /// The output file is overwritten, not appended to, and holds just the single result line.
@@ -227,7 +227,10 @@ namespace EasyPosNet4
 
         private void OnTimeout(object sender, EventArgs e)
         {
-            workerThread.Abort();
+            if (workerThread != null)
+            {
+                workerThread.Abort();
+            }
             RaiseResult("(Zaman Aşımı)");
         }
 
@@ -304,6 +307,7 @@ namespace EasyPosNet4
                 }
             });
 
+            workerThread = t;
             t.Start();
         }
 
@@ -430,6 +434,7 @@ namespace EasyPosNet4
                     }
                 }
             });
+            workerThread = u;
             u.Start();
 
         }
