@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Xunit;
@@ -162,12 +163,25 @@ namespace PaymentConsole.Tests
             }
         }
 
-        [Fact]
-        public void NoAnswerInSixtySeconds_WritesTheTimeoutAndEnds()
+        /// <summary>Device 4 sends nothing; device 1 waits on a terminal that takes the connection
+        /// but never answers, so the timeout aborts its worker.</summary>
+        [Theory]
+        [InlineData("1 4 | 1 127.0.0.1 | 1")]
+        [InlineData("1 1 | 1 127.0.0.1 | 12.5")]
+        public void NoAnswerInSixtySeconds_WritesTheTimeoutAndEnds(string args)
         {
-            var watch = Stopwatch.StartNew();
-            Assert.Equal("(Zaman Aşımı)", Pay("1 4 | 1 127.0.0.1 | 1", 90));
-            Assert.InRange(watch.Elapsed.TotalSeconds, 55, 90);
+            var silent = new TcpListener(IPAddress.Loopback, 8020);
+            silent.Start();
+            try
+            {
+                var watch = Stopwatch.StartNew();
+                Assert.Equal("(Zaman Aşımı)", Pay(args, 90));
+                Assert.InRange(watch.Elapsed.TotalSeconds, 55, 90);
+            }
+            finally
+            {
+                silent.Stop();
+            }
         }
     }
 }
