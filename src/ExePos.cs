@@ -292,7 +292,7 @@ namespace EasyPosNet4
             // The connection must be set before Initialization, which takes the configured LAN or
             // COM target.
             pcPosFactory.Initialization(ResponseLanguage.TUR, 3, AsyncType.SSPPAYMENT);
-            Thread t = new Thread(delegate ()
+            workerThread = new Thread(delegate ()
             {
                 // A negative amount is a connection test rather than a sale.
                 if (amount < 0)
@@ -307,8 +307,7 @@ namespace EasyPosNet4
                 }
             });
 
-            workerThread = t;
-            t.Start();
+            workerThread.Start();
         }
 
         private void OnFactoryResult(PosResult result)
@@ -415,7 +414,7 @@ namespace EasyPosNet4
 
             // The sale runs on its own thread, and the result comes back through the Changed
             // events.
-            Thread u = new Thread(delegate ()
+            workerThread = new Thread(delegate ()
             {
                 if (ConType == 1)
                 {
@@ -434,8 +433,7 @@ namespace EasyPosNet4
                     }
                 }
             });
-            workerThread = u;
-            u.Start();
+            workerThread.Start();
 
         }
 
