@@ -331,7 +331,7 @@ namespace EasyPosNet4
             }
             // Unlike the other devices, the amount has no fixed format here, so 1234.5 is sent as
             // "1234.5".
-            pcPos.DoASyncPayment(amount.ToString(), "", "", System.DateTime.Now, this);
+            pcPos.DoASyncPayment(amount.ToString(), "", "", DateTime.Now, this);
         }
 
 
@@ -353,7 +353,7 @@ namespace EasyPosNet4
         public void OnPosInquiryRequest(string data, string ip)
         {
             pcPos.InitLAN(ip);
-            pcPos.DoASyncPayment(data, "", "", System.DateTime.Now, this);
+            pcPos.DoASyncPayment(data, "", "", DateTime.Now, this);
         }
 
         public PosInquiryTitleResponseModel OnTitleRequest()
